@@ -56,13 +56,17 @@ namespace com.branovik.agent.probe
                     }
 
                     // noSuchName (2) is how a v1 agent says the walk has passed the end of its view.
+                    if (iErrorStatus == 2 && m_iVersion == 0)
+                    {
+                        return true;
+                    }
                     if (iErrorStatus != 0)
                     {
-                        if (Logger.IsErrorEnabled && !(iErrorStatus == 2 && m_iVersion == 0))
+                        if (Logger.IsErrorEnabled)
                         {
                             Logger.ErrorFormat("SNMP error status {0} from {1}", iErrorStatus, m_endPoint);
                         }
-                        return iErrorStatus == 2 && m_iVersion == 0;
+                        return false;
                     }
 
                     // 0x80 to 0x82 are v2c's noSuchObject, noSuchInstance and endOfMibView.
