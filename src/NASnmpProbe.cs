@@ -106,7 +106,7 @@ namespace com.branovik.agent.probe
                     // message: version, community, response PDU; the PDU: request-id, error-status,
                     // error-index, variable bindings.
                     byte[] byMessage = Decode(byAnswer, socket.Receive(byAnswer))[0].byValue;
-                    List<(int iTag, byte[] byValue)> pdu = Decode(Decode(byMessage, byMessage.Length)[2].byValue);
+                    List<(int iTag, byte[] byValue)> pdu = Decode(Decode(byMessage)[2].byValue);
                     if (DecodeInteger(pdu[0].byValue) != iRequestID)
                     {
                         continue;
