@@ -264,6 +264,8 @@ namespace com.branovik.agent.module.intface
         {
             Hashtable paras = taskParmeters.getTaskParameter();
             bool bRet = true;
+            // Taken before the parameters are read, so a parameter that throws is still reported.
+            m_proxy = ServerProxy.Instance;
 
             if (paras.ContainsKey(Keys.INTERFACE_JOB_ID))
             {
@@ -474,7 +476,6 @@ namespace com.branovik.agent.module.intface
                                    "****", m_iSNMPPort, m_strSNMPVersion);
             }
 
-            m_proxy = ServerProxy.Instance;
             if (m_proxy == null)
             {
                 m_strErrMsg = String.Format("Run: failed to get a ServerProxy for Task({0}) the target is({1})",

@@ -84,4 +84,13 @@ public class InterfaceDiscoveryTests
         T_InterfaceData entry = Assert.Single(entries);
         Assert.StartsWith("201 NAInterfaceDiscovery " + Msg("AG_ERR_CMN_003") + "System.ArgumentOutOfRangeException", entry.ErrorMessage);
     }
+
+    [Fact]
+    public void ReportsTheExceptionOfANonNumericPort()
+    {
+        T_InterfaceData[] entries = Discover(16, "127.0.0.1", "public", "abc", "2");
+
+        T_InterfaceData entry = Assert.Single(entries);
+        Assert.StartsWith("201 NAInterfaceDiscovery " + Msg("AG_ERR_CMN_003") + "System.FormatException", entry.ErrorMessage);
+    }
 }
