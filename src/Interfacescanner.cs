@@ -377,7 +377,7 @@ namespace com.branovik.agent.module.intface
                 m_iSNMPPort = int.Parse((string)paras[Keys.SNMP_PORT]);
             }
             // Accepts 1..65535; 0 and the -1 default for a missing key are rejected.
-            if ((0 >= m_iSNMPPort) || (0xffff < m_iSNMPPort))
+            if ((0 >= m_iSNMPPort) || (IPEndPoint.MaxPort < m_iSNMPPort))
             {
                 if (Logger.IsErrorEnabled)
                 {
